@@ -1,0 +1,12 @@
+namespace Logger
+{
+    public enum LoggingLevel
+    {
+        Info,
+        Error,
+        Fatal,
+        Warn,
+        Debug,
+        Off
+    }
+}
