@@ -9,9 +9,10 @@ dotnet build -nologo -v q EPGFBA.slnx
 rm -rf "$run"
 mkdir -p stubs/site/bin "$run/eventlog"
 cp src/EPGFBA/bin/Debug/net48/*.dll stubs/IISPipeline/bin/Debug/net48/IISPipeline.dll stubs/site/bin/
+password=$(cat stubs/certs/password.txt)
 for cert in binding signing; do
-    certmgr -add -c -m -p "$(cat stubs/certs/password.txt)" My stubs/certs/$cert.pfx > /dev/null
-    certmgr -importKey -c -m -p "$(cat stubs/certs/password.txt)" My stubs/certs/$cert.pfx > /dev/null
+    certmgr -add -c -m -p "$password" My stubs/certs/$cert.pfx > /dev/null
+    certmgr -importKey -c -m -p "$password" My stubs/certs/$cert.pfx > /dev/null
 done
 cat > "$run/nginx.conf" <<CONF
 pid $run/nginx.pid;
