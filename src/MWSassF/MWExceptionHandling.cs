@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace MWExceptionHandling
@@ -34,13 +35,9 @@ namespace MWExceptionHandling
         public string GetErrorDetailsFormat(MWErrorDetails errDetails)
         {
             StringBuilder sb = new StringBuilder();
-            foreach (KeyValuePair<string, string> error in errDetails.Errors)
+            foreach (KeyValuePair<string, string> detail in errDetails.Errors.Concat(errDetails.TraceInfo))
             {
-                sb.AppendFormat("{0}: {1}\r\n", error.Key, error.Value);
-            }
-            foreach (KeyValuePair<string, string> trace in errDetails.TraceInfo)
-            {
-                sb.AppendFormat("{0}: {1}\r\n", trace.Key, trace.Value);
+                sb.AppendFormat("{0}: {1}\r\n", detail.Key, detail.Value);
             }
             return sb.ToString();
         }
