@@ -385,8 +385,14 @@ namespace EPGFBA
                     var listX509Certificate2 = GetSslCertificates(httpRequest, ref errDetails);
                     foreach (X509Certificate2 x509Certificate2 in listX509Certificate2)
                     {
-                        RSACryptoServiceProvider privateKeyRSA = x509Certificate2.PrivateKey as RSACryptoServiceProvider;
+                        RSA privateKeyRSA = x509Certificate2.GetRSAPrivateKey();
                         bOK = true;
+                        if (privateKeyRSA == null)
+                        {
+                            errDetails.AddAditionalError("No RSA private key for certificate", x509Certificate2.Thumbprint);
+                            bOK = false;
+                            continue;
+                        }
 
                         try
                         {
@@ -400,9 +406,9 @@ namespace EPGFBA
                                 byte[] btDecodedCadata = Convert.FromBase64String(sCadataKey);
                                 byte[] btDecodedCadataIV = Convert.FromBase64String(sCadataIVCookie);
                                 Logger.SingletonLogger.Instance.Log(Logger.LoggingLevel.Info, "{0} ", "DecodeCredentialCookies privateKeyRSA Decrypt btDecodedCadata");
-                                byte[] btDecryptedCadata = privateKeyRSA.Decrypt(btDecodedCadata, true);
+                                byte[] btDecryptedCadata = privateKeyRSA.Decrypt(btDecodedCadata, RSAEncryptionPadding.OaepSHA1);
                                 Logger.SingletonLogger.Instance.Log(Logger.LoggingLevel.Info, "{0} ", "DecodeCredentialCookies privateKeyRSA Decrypt btDecodedCadataIV");
-                                byte[] btDecryptedCadataIV = privateKeyRSA.Decrypt(btDecodedCadataIV, true);
+                                byte[] btDecryptedCadataIV = privateKeyRSA.Decrypt(btDecodedCadataIV, RSAEncryptionPadding.OaepSHA1);
 
                                 // Decrypted key and IV, now can be used to decrypt auth header
                                 using (AesCryptoServiceProvider aesCypher = new AesCryptoServiceProvider())
@@ -567,19 +573,10 @@ namespace EPGFBA
             string sHttpHost = httpRequest.ServerVariables["HTTP_HOST"];
             string https = httpRequest.ServerVariables["HTTPS"];
 
-            string strLogoutAuthenticationError =
-                                "HTTP/1.1 302 Moved Temporarily\\r\\n\r\n" +
-                                "Location: /owa/logoff.owa\\r\\n\r\n" +
-                                "Cache-Control\\r\\n\r\n" +
-                                "Cache-control: no-cache\\r\\n\r\n" +
-                                "Cache-control: must-revalidate\\r\\n\r\n" +
-                                "Cache-control: max-age=0\\r\\n\r\n" +
-                                "Cache-control: no-store\\r\\n\r\n" +
-                                "Cache-control: private\\r\\n\r\n" +
-                                "Cache-control: proxy-revalidate\\r\\n\r\n" +
-                                "Cache-control: s-maxage=0\\r\\n" +
-                                "\\r\\n";
-            httpResponse.Write(strLogoutAuthenticationError);
+            httpResponse.StatusCode = 302;
+            httpResponse.RedirectLocation = "/owa/logoff.owa";
+            httpResponse.AppendHeader("Cache-Control", "no-cache, must-revalidate, max-age=0, no-store, private, proxy-revalidate, s-maxage=0");
+            httpContext.ApplicationInstance.CompleteRequest();
         }
         #endregion
     }

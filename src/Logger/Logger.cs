@@ -143,17 +143,17 @@ namespace Logger
         {
             exLevel += 1;
             string tabs = new string('\t', exLevel - 1);
-            sb.AppendFormat(tabs + "*** Exception level {0} **************************************************", exLevel);
-            sb.AppendFormat(tabs + "Exception type: {0}", e.GetType().Name.ToString());
-            sb.AppendFormat(tabs + "HelpLine: {0}", e.HelpLink);
-            sb.AppendFormat(tabs + "Message: {0}", e.Message);
-            sb.AppendFormat(tabs + "Source: {0}", e.Source);
-            sb.AppendFormat(tabs + "StackTrace: {0}", e.StackTrace);
-            sb.AppendFormat(tabs + "TargetSite: {0}", e.TargetSite);
-            sb.Append(tabs + "Data:");
+            sb.AppendFormat(tabs + "*** Exception level {0} **************************************************" + Environment.NewLine, exLevel);
+            sb.AppendFormat(tabs + "Exception type: {0}" + Environment.NewLine, e.GetType().Name.ToString());
+            sb.AppendFormat(tabs + "HelpLine: {0}" + Environment.NewLine, e.HelpLink);
+            sb.AppendFormat(tabs + "Message: {0}" + Environment.NewLine, e.Message);
+            sb.AppendFormat(tabs + "Source: {0}" + Environment.NewLine, e.Source);
+            sb.AppendFormat(tabs + "StackTrace: {0}" + Environment.NewLine, e.StackTrace);
+            sb.AppendFormat(tabs + "TargetSite: {0}" + Environment.NewLine, e.TargetSite);
+            sb.Append(tabs + "Data:" + Environment.NewLine);
             foreach (System.Collections.DictionaryEntry de in e.Data)
             {
-                sb.AppendFormat(tabs + "\t{0} : {1}", de.Key, de.Value);
+                sb.AppendFormat(tabs + "\t{0} : {1}" + Environment.NewLine, de.Key, de.Value);
             }
 
             if (e.InnerException != null)

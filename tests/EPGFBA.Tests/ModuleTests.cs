@@ -24,7 +24,7 @@ namespace EPGFBA.Tests
             {
                 try
                 {
-                    Get(null);
+                    Get(null).Close();
                     return;
                 }
                 catch (WebException)
@@ -35,12 +35,19 @@ namespace EPGFBA.Tests
             throw new TimeoutException("the host did not start");
         }
 
-        public string Get(string cookies)
+        public HttpWebResponse Get(string cookies)
         {
-            using (WebClient client = new WebClient())
+            HttpWebRequest request = WebRequest.CreateHttp("http://127.0.0.1:8080/");
+            request.AllowAutoRedirect = false;
+            request.Headers[HttpRequestHeader.Cookie] = cookies;
+            return (HttpWebResponse)request.GetResponse();
+        }
+
+        public static string Body(HttpWebResponse response)
+        {
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
             {
-                client.Headers[HttpRequestHeader.Cookie] = cookies;
-                return client.DownloadString("http://127.0.0.1:8080/");
+                return reader.ReadToEnd();
             }
         }
 
@@ -93,7 +100,7 @@ namespace EPGFBA.Tests
         [InlineData("signing")]
         public void Restores_the_authorization_for_each_certificate(string certificate)
         {
-            string page = host.Get(Cookies(certificate, TimeSpan.FromHours(1)));
+            string page = Host.Body(host.Get(Cookies(certificate, TimeSpan.FromHours(1))));
 
             Assert.Contains("Authorization: " + Authorization, page);
             Assert.Contains("Flags: 5", page);
@@ -106,10 +113,12 @@ namespace EPGFBA.Tests
         [InlineData(null, 1, "not*base64", "FormatException AES symetric Auth header: thrown", "FormatException AES symetric Auth header")]
         public void Refuses_with_event_222_naming_the_cause(string missing, int ttlHours, string cadata, string cause, string logLine)
         {
-            string page = host.Get(Cookies("binding", TimeSpan.FromHours(ttlHours), missing, cadata));
-
-            Assert.Contains("Location: /owa/logoff.owa", page);
-            Assert.DoesNotContain(Authorization, page);
+            using (HttpWebResponse response = host.Get(Cookies("binding", TimeSpan.FromHours(ttlHours), missing, cadata)))
+            {
+                Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+                Assert.Equal("/owa/logoff.owa", response.Headers[HttpResponseHeader.Location]);
+                Assert.DoesNotContain("Authorization", Host.Body(response));
+            }
             Assert.Contains(Directory.GetFiles(Path.Combine(Host.Root, "run/eventlog/Application"), "*.log").Select(File.ReadAllText),
                 entry => entry.StartsWith("InstanceID: 222") && entry.Contains("EPG Web failed to apply user credentials") && entry.Contains(cause));
             Assert.Contains(logLine, Log());
