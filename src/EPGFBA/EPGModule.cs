@@ -334,17 +334,17 @@ namespace EPGFBA
         {
             bool bOk = true;
 
-            bOk = ColectCookie(httpRequest, "cadata", ref sCadataCookie, ref errDetails);
-            if (bOk == true) bOk = ColectCookie(httpRequest, "cadataKey", ref sCadataKey, ref errDetails);
-            if (bOk == true) bOk = ColectCookie(httpRequest, "cadataIV", ref sCadataIVCookie, ref errDetails);
-            if (bOk == true) bOk = ColectCookie(httpRequest, "cadataSig", ref sCadataSigCookie, ref errDetails);
-            if (bOk == true) bOk = ColectCookie(httpRequest, "cadataTTL", ref sCadataTTLCookie, ref errDetails);
+            bOk = CollectCookie(httpRequest, "cadata", ref sCadataCookie, ref errDetails);
+            if (bOk == true) bOk = CollectCookie(httpRequest, "cadataKey", ref sCadataKey, ref errDetails);
+            if (bOk == true) bOk = CollectCookie(httpRequest, "cadataIV", ref sCadataIVCookie, ref errDetails);
+            if (bOk == true) bOk = CollectCookie(httpRequest, "cadataSig", ref sCadataSigCookie, ref errDetails);
+            if (bOk == true) bOk = CollectCookie(httpRequest, "cadataTTL", ref sCadataTTLCookie, ref errDetails);
 
             return bOk;
         }
 
 
-        private Boolean ColectCookie(HttpRequest httpRequest, string sCookieName, ref string sCookieVal, ref MWErrorDetails errDetails)
+        private Boolean CollectCookie(HttpRequest httpRequest, string sCookieName, ref string sCookieVal, ref MWErrorDetails errDetails)
         {
             Boolean bOk = true;
             if (httpRequest.Cookies[sCookieName] != null && httpRequest.Cookies[sCookieName].Value != null)
@@ -448,17 +448,17 @@ namespace EPGFBA
                                             int iFlags = ((int)(btCadataTTLFinalBlock[8]));
                                             HttpContext.Current.Items["Flags"] = iFlags;
                                             DateTime dtAuthBeyondTimeOut = new DateTime(i64AuthBeyondTimeOut, DateTimeKind.Utc);
-                                            DateTime dtUtnNow = DateTime.UtcNow;
-                                            if (dtAuthBeyondTimeOut < dtUtnNow)
+                                            DateTime dtUtcNow = DateTime.UtcNow;
+                                            if (dtAuthBeyondTimeOut < dtUtcNow)
                                             {
                                                 errDetails.AddAditionalError("Cookies timeout", "reached");
                                                 errDetails.AddAditionalError(" TimeOut Time: ", dtAuthBeyondTimeOut.ToLongDateString() + " " + dtAuthBeyondTimeOut.ToLongTimeString());
-                                                errDetails.AddAditionalError(" UtcNow Time: ", dtUtnNow.ToLongDateString() + " " + dtUtnNow.ToLongTimeString());
+                                                errDetails.AddAditionalError(" UtcNow Time: ", dtUtcNow.ToLongDateString() + " " + dtUtcNow.ToLongTimeString());
                                                 Logger.SingletonLogger.Instance.Log(Logger.LoggingLevel.Error, "{0} {1} {2} {3}  {4} {5} {6}\tQS:{7}", "DecodeCredentialCookies ",
                                                     " LoginTimeout  440 - POST  TimeOut Time: ",
                                                     dtAuthBeyondTimeOut.ToLongDateString(), dtAuthBeyondTimeOut.ToLongTimeString(),
                                                     " UtcNow Time:",
-                                                    dtUtnNow.ToLongDateString(), dtUtnNow.ToLongTimeString(),
+                                                    dtUtcNow.ToLongDateString(), dtUtcNow.ToLongTimeString(),
                                                     httpRequest.QueryString.ToString());
                                                 bOK = false;
                                             }

@@ -11,11 +11,11 @@ namespace Logger
     {
         public readonly ILog logger;
         
-        private HandlerMWException mwExcetionHandler;
+        private HandlerMWException mwExceptionHandler;
 
         public Logger()
         {
-           mwExcetionHandler = new HandlerMWException();
+           mwExceptionHandler = new HandlerMWException();
             logger = LogManager.GetLogger("common");
 
             SetProperties("-");
@@ -23,7 +23,7 @@ namespace Logger
 
         public Logger(string threadType)
         {
-            mwExcetionHandler = new HandlerMWException();
+            mwExceptionHandler = new HandlerMWException();
             logger = LogManager.GetLogger("common");
 
             SetProperties(threadType);
@@ -31,7 +31,7 @@ namespace Logger
 
         public Logger(string threadType, string userName)
         {
-            mwExcetionHandler = new HandlerMWException();
+            mwExceptionHandler = new HandlerMWException();
             logger = LogManager.GetLogger(userName);
 
             SetProperties(threadType);
@@ -107,7 +107,7 @@ namespace Logger
             {
                 log(level, src, ex);
 
-                string result = this.mwExcetionHandler.HandleMWException(ex, src);
+                string result = this.mwExceptionHandler.HandleMWException(ex, src);
 
                 log(level, "Source: {0} Data: {1}", src, result);
             }
