@@ -48,7 +48,6 @@ namespace EPGFBA
         private void OnBeginRequest(Object sender, EventArgs e)
         {
             HttpApplication httpApplication = (HttpApplication)sender;
-            HttpContext httpContext = httpApplication.Context;
             DecodeCredentialCookies(httpApplication);
         }
 
@@ -157,7 +156,7 @@ namespace EPGFBA
                 int indexOf = thumbprint.IndexOf(':');
                 if (indexOf > 0)
                 {
-                    thumbprint = thumbprint.Remove(0, (indexOf = indexOf + 1));
+                    thumbprint = thumbprint.Remove(0, indexOf + 1);
                 }
                 errDetails.AddTraceInfo("Thumbprint", thumbprint);
             }
@@ -397,7 +396,7 @@ namespace EPGFBA
                         try
                         {
                             errDetails.AddTraceInfo("Friendly Name", x509Certificate2.FriendlyName);
-                            errDetails.AddTraceInfo("ThumbPrint", x509Certificate2.Thumbprint.ToString());
+                            errDetails.AddTraceInfo("ThumbPrint", x509Certificate2.Thumbprint);
                             errDetails.AddTraceInfo("Valid To", x509Certificate2.GetExpirationDateString());
 
                             #region decode cookies trying all certificates on the server
@@ -445,7 +444,7 @@ namespace EPGFBA
                                             //Read TTL 64Bit followed by Flags 8Bit
                                             Int64 i64AuthBeyondTimeOut = BitConverter.ToInt64(btCadataTTLFinalBlock, 0);
                                             // 9th byte is Flags
-                                            int iFlags = ((int)(btCadataTTLFinalBlock[8]));
+                                            int iFlags = btCadataTTLFinalBlock[8];
                                             HttpContext.Current.Items["Flags"] = iFlags;
                                             DateTime dtAuthBeyondTimeOut = new DateTime(i64AuthBeyondTimeOut, DateTimeKind.Utc);
                                             DateTime dtUtcNow = DateTime.UtcNow;
@@ -567,12 +566,7 @@ namespace EPGFBA
 
         private void RedirectToLogonPage(HttpContext httpContext)
         {
-            HttpRequest httpRequest = httpContext.Request;
             HttpResponse httpResponse = httpContext.Response;
-            string sServerName = httpRequest.ServerVariables["SERVER_NAME"];
-            string sHttpHost = httpRequest.ServerVariables["HTTP_HOST"];
-            string https = httpRequest.ServerVariables["HTTPS"];
-
             httpResponse.StatusCode = 302;
             httpResponse.RedirectLocation = "/owa/logoff.owa";
             httpResponse.AppendHeader("Cache-Control", "no-cache, must-revalidate, max-age=0, no-store, private, proxy-revalidate, s-maxage=0");

@@ -144,7 +144,7 @@ namespace Logger
             exLevel += 1;
             string tabs = new string('\t', exLevel - 1);
             sb.AppendFormat(tabs + "*** Exception level {0} **************************************************" + Environment.NewLine, exLevel);
-            sb.AppendFormat(tabs + "Exception type: {0}" + Environment.NewLine, e.GetType().Name.ToString());
+            sb.AppendFormat(tabs + "Exception type: {0}" + Environment.NewLine, e.GetType().Name);
             sb.AppendFormat(tabs + "HelpLine: {0}" + Environment.NewLine, e.HelpLink);
             sb.AppendFormat(tabs + "Message: {0}" + Environment.NewLine, e.Message);
             sb.AppendFormat(tabs + "Source: {0}" + Environment.NewLine, e.Source);
